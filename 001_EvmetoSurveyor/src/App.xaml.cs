@@ -56,7 +56,7 @@ namespace Evmeto.Surveyor
             {
                 // Any exception from validation counts as a failed licence, and its message is
                 // shown to the user.
-                MessageBoxHelper.ShowError(exc.Message, Resources.Licensing);
+                MessageBoxHelper.ShowError(exc.Message, Surveyor.Properties.Resources.Licensing);
                 return false;
             }
             return true;

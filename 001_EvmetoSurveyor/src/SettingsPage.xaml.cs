@@ -64,19 +64,19 @@ namespace Evmeto.Surveyor
         {
             if (string.IsNullOrEmpty(databaseServer.Text))
             {
-                MessageBoxHelper.ShowError(Resources.SpecifiyDatabaseServer, Resources.EmptyField);
+                MessageBoxHelper.ShowError(Properties.Resources.SpecifiyDatabaseServer, Properties.Resources.EmptyField);
                 return false;
             }
 
             if (string.IsNullOrEmpty(databaseName.Text))
             {
-                MessageBoxHelper.ShowError(Resources.SpecifiyDatabaseName, Resources.EmptyField);
+                MessageBoxHelper.ShowError(Properties.Resources.SpecifiyDatabaseName, Properties.Resources.EmptyField);
                 return false;
             }
 
             if (string.IsNullOrEmpty(extensionsPath.Text))
             {
-                MessageBoxHelper.ShowError(Resources.SpecifiyExtensionsPath, Resources.EmptyField);
+                MessageBoxHelper.ShowError(Properties.Resources.SpecifiyExtensionsPath, Properties.Resources.EmptyField);
                 return false;
             }
 
@@ -85,13 +85,13 @@ namespace Evmeto.Surveyor
             // fail.
             if (!extensionsPath.Text.EndsWith("\\Extensions", StringComparison.Ordinal))
             {
-                MessageBoxHelper.ShowError(Resources.InvalidExtensionsPath, Resources.InvalidField);
+                MessageBoxHelper.ShowError(Properties.Resources.InvalidExtensionsPath, Properties.Resources.InvalidField);
                 return false;
             }
 
             if (string.IsNullOrEmpty(visioTemplatePath.Text))
             {
-                MessageBoxHelper.ShowError(Resources.SpecifiyVisionTemplatePath, Resources.EmptyField);
+                MessageBoxHelper.ShowError(Properties.Resources.SpecifiyVisionTemplatePath, Properties.Resources.EmptyField);
                 return false;
             }
 

@@ -112,6 +112,28 @@ namespace Evmeto.Surveyor.Library.Word
         }
 
         /// <summary>
+        /// Places the runbook's table at the paragraph: the header rows, then a row per activity.
+        /// </summary>
+        private void Generate(Microsoft.Office.Interop.Word.Paragraph paragraph, Policy policy)
+        {
+            if (paragraph == null)
+                throw new ArgumentNullException("paragraph");
+
+            if (policy == null)
+                throw new ArgumentNullException("policy");
+
+            Trace.WriteLine(string.Empty);
+            Trace.TraceInformation("=> Generating Word Document");
+
+            var table = Document.Tables.Add(paragraph.Range, 1, 1);
+
+            InitializeTable(policy, table);
+            DocumentObjects(table, policy);
+
+            Trace.TraceInformation("=> Generating Word Document Complete");
+        }
+
+        /// <summary>
         /// Builds the three header rows: title, folder and the four-column caption row. Activity
         /// rows appended later take their four-cell layout from this last row.
         /// </summary>
