@@ -73,7 +73,8 @@ namespace System.Data.SqlClient
             var builder = new SqliteConnectionStringBuilder
             {
                 DataSource = file ?? ":memory:",
-                Mode = file == null ? SqliteOpenMode.Memory : SqliteOpenMode.ReadWrite
+                Mode = file == null ? SqliteOpenMode.Memory : SqliteOpenMode.ReadWrite,
+                Pooling = false
             };
             _sqlite = new SqliteConnection(builder.ConnectionString);
             _sqlite.Open();
