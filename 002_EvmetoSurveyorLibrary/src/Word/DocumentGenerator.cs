@@ -459,19 +459,19 @@ namespace Evmeto.Surveyor.Library.Word
 
                     if (fieldValue.Key == "Properties" && fieldValue.Value.Contains("<ItemRoot>"))
                     {
-                        DocumentProperties(row.Cells[4], fieldValue.Value, firstRow);
+                        DocumentProperties(row.Cells[4], fieldValue.Value, ref firstRow);
                         continue;
                     }
 
                     if (fieldValue.Value.Contains("<ItemRoot>") && fieldValue.Value.Contains("<PropertyName>"))
                     {
-                        DocumentProperties(row.Cells[4], fieldValue.Value, firstRow);
+                        DocumentProperties(row.Cells[4], fieldValue.Value, ref firstRow);
                         continue;
                     }
 
                     if (fieldValue.Key == "Filters" && fieldValue.Value.Contains("<ItemRoot>"))
                     {
-                        DocumentFilters(row.Cells[4], fieldValue.Value, firstRow);
+                        DocumentFilters(row.Cells[4], fieldValue.Value, ref firstRow);
                         continue;
                     }
 
@@ -660,7 +660,7 @@ namespace Evmeto.Surveyor.Library.Word
         /// FormatValue. A missing child element throws NullReferenceException, and a non-numeric
         /// RelationId throws FormatException.
         /// </summary>
-        private void DocumentFilters(Microsoft.Office.Interop.Word.Cell cell, string xml, bool firstRow)
+        private void DocumentFilters(Microsoft.Office.Interop.Word.Cell cell, string xml, ref bool firstRow)
         {
             Trace.TraceInformation("=====> DocumentFilters");
 
@@ -688,7 +688,7 @@ namespace Evmeto.Surveyor.Library.Word
         /// by FormatValue. A missing PropertyName or PropertyValue element throws
         /// NullReferenceException.
         /// </summary>
-        private void DocumentProperties(Microsoft.Office.Interop.Word.Cell cell, string xml, bool firstRow)
+        private void DocumentProperties(Microsoft.Office.Interop.Word.Cell cell, string xml, ref bool firstRow)
         {
             Trace.TraceInformation("=====> DocumentProperties");
 
