@@ -234,9 +234,9 @@ namespace Evmeto.Surveyor.Library.Visio
             }
             else
             {
-                // The value is written without a unit, so the height read back just below may not
-                // contain a space, and the unit-stripping parse then throws.
-                page.PageSheet.CellsU["PageHeight"].FormulaU = string.Format("{0}", newPageHeight);
+                // The height is written with its unit, so the height read back just below has the
+                // space that the unit-stripping parse cuts at.
+                page.PageSheet.CellsU["PageHeight"].FormulaU = string.Format("{0} in", newPageHeight);
                 var pageHeight = page.PageSheet.CellsSRC[(short)VisSectionIndices.visSectionObject, (short)VisRowIndices.visRowPage, (short)VisCellIndices.visPageHeight].FormulaU;
                 var newHeight = Convert.ToDouble(pageHeight.Remove(pageHeight.IndexOf(" "), (pageHeight.Length - (pageHeight.IndexOf(" "))))) - 0.5;
                 // The title is centred on the width measured after the resize and spans the whole
