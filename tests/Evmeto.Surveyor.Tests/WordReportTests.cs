@@ -35,7 +35,9 @@ namespace Evmeto.Surveyor.Tests
 
             var path = _database.Activity(backup, Guid.NewGuid(), "Get Path");
             var run = _database.Activity(backup, RunProgram, "Run Backup", "Copies the files");
-            _database.Execute("INSERT INTO RUNPROGRAM VALUES (@p0, @p1, @p2, @p3, 30, 'hidden', @p4)", run,
+            // The counter id is stored braced; the braces are added in SQL, as the replacement binds
+            // a GUID spelt in text in its unbraced stored form.
+            _database.Execute("INSERT INTO RUNPROGRAM VALUES (@p0, @p1, @p2, @p3, 30, 'hidden', '{' || @p4 || '}')", run,
                 @"backup.exe \`d.T.~Ed/{" + path + @"}.OutputFile\`d.T.~Ed/ \`d.T.~Vb/{" + folderVariable + @"}\`d.T.~Vb/",
                 "\\`d.T.~Ec/SECRET\\`d.T.~Ec/",
                 "<ItemRoot><Entry><PropertyName>Retries</PropertyName><PropertyValue>3</PropertyValue></Entry>"

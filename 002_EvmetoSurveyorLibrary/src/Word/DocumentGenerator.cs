@@ -641,7 +641,7 @@ namespace Evmeto.Surveyor.Library.Word
             {
                 var objectQuery1 = "select name, ObjectType from objects where UniqueID = @uniqueId";
                 var objectCommand1 = new SqlCommand(objectQuery1, _sqlConnection);
-                objectCommand1.Parameters.AddWithValue("@uniqueId", "{" + value + "}");
+                objectCommand1.Parameters.AddWithValue("@uniqueId", "{" + value.Trim('{', '}') + "}");
 
                 Trace.TraceInformation(string.Format("=====> FormatCounter query: {0}", objectQuery1));
 
