@@ -123,7 +123,8 @@ namespace System.Data.SqlClient
 
         /// <summary>
         /// Sys.Databases lists the server's databases; sysobjects and syscolumns describe this
-        /// database's tables, and a table's columns in their order.
+        /// database's tables, and a table's columns in their order. Their names compare
+        /// case-insensitively, as under SQL Server's default collation.
         /// </summary>
         private void CreateCatalogViews(string folder)
         {
@@ -135,8 +136,8 @@ namespace System.Data.SqlClient
             foreach (var name in new[] { "master" }.Concat(names))
                 Execute("INSERT INTO sys.databases (name) VALUES ($name)", new SqliteParameter("$name", name));
 
-            Execute("CREATE TEMP VIEW sysobjects AS SELECT name AS id, name FROM main.sqlite_master WHERE type = 'table'");
-            Execute("CREATE TEMP VIEW syscolumns AS SELECT t.name AS id, c.name AS name, c.cid + 1 AS colid"
+            Execute("CREATE TEMP VIEW sysobjects AS SELECT name AS id, name COLLATE NOCASE AS name FROM main.sqlite_master WHERE type = 'table'");
+            Execute("CREATE TEMP VIEW syscolumns AS SELECT t.name AS id, c.name COLLATE NOCASE AS name, c.cid + 1 AS colid"
                 + " FROM main.sqlite_master AS t JOIN pragma_table_info(t.name) AS c WHERE t.type = 'table' ORDER BY t.name, c.cid");
         }
 

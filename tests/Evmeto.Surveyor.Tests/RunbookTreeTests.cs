@@ -21,6 +21,7 @@ namespace Evmeto.Surveyor.Tests
                 database.Runbook(sales, "Zeta");
                 database.Runbook(sales, "Gone", deleted: true);
                 database.Runbook(sales, "Alpha");
+                database.Runbook(sales, "backup");
                 var daily = database.Folder(sales, "Daily");
                 database.Runbook(daily, "Import");
                 database.Runbook(daily, "Export");
@@ -29,7 +30,7 @@ namespace Evmeto.Surveyor.Tests
 
                 Assert.Equal(new[] { "Finance", "Sales" }, root.Select(item => item.Name));
                 var salesFolder = (Folder)root.Single(item => item.Name == "Sales");
-                Assert.Equal(new[] { "Daily", "Alpha", "Zeta" }, salesFolder.Select(item => item.Name));
+                Assert.Equal(new[] { "Daily", "Alpha", "backup", "Zeta" }, salesFolder.Select(item => item.Name));
                 Assert.IsType<Folder>(salesFolder.First());
                 Assert.Equal(@"Runbooks\Sales", salesFolder.Last().FolderName);
                 var dailyFolder = (Folder)salesFolder.First();
