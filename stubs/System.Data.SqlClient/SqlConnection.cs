@@ -86,6 +86,16 @@ namespace System.Data.SqlClient
             _sqlite?.Close();
         }
 
+        /// <summary>
+        /// As SQL Server's client does, disposing closes the connection.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+                Close();
+            base.Dispose(disposing);
+        }
+
         public override void ChangeDatabase(string databaseName)
         {
             throw new NotSupportedException();

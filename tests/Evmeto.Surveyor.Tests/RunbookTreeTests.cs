@@ -1,5 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
 using Evmeto.Surveyor.Library.Opalis;
 using Evmeto.Surveyor.Library.Tree;
 using Xunit;
@@ -37,7 +40,25 @@ namespace Evmeto.Surveyor.Tests
                 Assert.Equal(new[] { "Export", "Import" }, dailyFolder.Select(item => item.Name));
                 Assert.All(dailyFolder, runbook => Assert.Equal(@"Runbooks\Sales\Daily", runbook.FolderName));
                 Assert.Equal(daily.ToString(), dailyFolder.UniqueId, StringComparer.OrdinalIgnoreCase);
+                // The connection that read the tree is closed: this process no longer holds the file.
+                Assert.DoesNotContain(Path.Combine(database.Server, "Orchestrator.db"), OpenFiles());
             }
+        }
+
+        [DllImport("libc")]
+        private static extern int readlink(string path, byte[] buffer, int size);
+
+        /// <summary>
+        /// The files this process holds open, from Linux's /proc/self/fd.
+        /// </summary>
+        private static string[] OpenFiles()
+        {
+            var buffer = new byte[4096];
+            return Directory.GetFiles("/proc/self/fd")
+                .Select(link => readlink(link, buffer, buffer.Length))
+                .Where(length => length > 0)
+                .Select(length => Encoding.UTF8.GetString(buffer, 0, length))
+                .ToArray();
         }
 
         [Fact]

@@ -19,15 +19,18 @@ namespace Evmeto.Surveyor.Library.Opalis
 				{
 					throw new System.ArgumentNullException("databaseName");
 				}
-            // The opened connection stays open after the tree is built.
+            // The opened connection is closed once the tree is built.
             SqlDatabase db = new SqlDatabase(computer, databaseName);
 
             // The all-zero identifier is the ParentID matched for top-level folders and runbooks.
             Folder rootFolder = new Folder("Runbooks", "00000000-0000-0000-0000-000000000000");
 
-			PolicyRetriever policyRetriever = new PolicyRetriever((SqlConnection)db.CreateOpenConnection());
-			
-            policyRetriever.PopulatePolicyFolder(rootFolder, rootFolder.Name);
+			using (SqlConnection connection = (SqlConnection)db.CreateOpenConnection())
+			{
+				PolicyRetriever policyRetriever = new PolicyRetriever(connection);
+
+				policyRetriever.PopulatePolicyFolder(rootFolder, rootFolder.Name);
+			}
 
             return rootFolder;
 		}
@@ -72,26 +75,27 @@ namespace Evmeto.Surveyor.Library.Opalis
 
             List<string> output = new List<string>();
 
-            SqlConnection conn=new SqlConnection();
-
-            SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
-            builder.DataSource = computer;
-            builder.InitialCatalog = "Master";
-            builder.IntegratedSecurity = true;
-            conn.ConnectionString=builder.ConnectionString;
-            conn.Open();
-            SqlCommand cmd = new SqlCommand("select * from Sys.Databases", conn);
-
-            using (SqlDataReader reader = cmd.ExecuteReader())
+            using (SqlConnection conn=new SqlConnection())
             {
-                while (reader.Read())
-                {
-                    output.Add(reader["Name"].ToString());
-                }
-            }
+                SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder();
+                builder.DataSource = computer;
+                builder.InitialCatalog = "Master";
+                builder.IntegratedSecurity = true;
+                conn.ConnectionString=builder.ConnectionString;
+                conn.Open();
+                SqlCommand cmd = new SqlCommand("select * from Sys.Databases", conn);
 
-            // An exception while reading skips this Close, leaving the connection open.
-            conn.Close();
+                using (SqlDataReader reader = cmd.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        output.Add(reader["Name"].ToString());
+                    }
+                }
+
+                // When reading throws, leaving the using block closes the connection instead.
+                conn.Close();
+            }
 
             return output;
         }
