@@ -204,8 +204,13 @@ namespace Evmeto.Surveyor
             catch (Exception exc)
             {
                 // Clearing the stored server makes the LostFocus comparison differ next time, so
-                // leaving the box with the same text retries the lookup.
-                _data.DatabaseServer = string.Empty;
+                // leaving the box with the same text retries the lookup. From a pool thread it is
+                // cleared on the UI thread, after any Save and navigation, and only while this page
+                // is still shown, so the server saved for the next page stays.
+                if (Dispatcher.CheckAccess())
+                    _data.DatabaseServer = string.Empty;
+                else
+                    Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() => { if (IsLoaded) _data.DatabaseServer = string.Empty; }));
                 Trace.TraceError($"RunBook Surveyor Exception: {exc}");
                 if (exc.InnerException != null)
                     Trace.TraceError($"RunBook Surveyor Inner Exception: {exc.InnerException}");
@@ -417,13 +422,12 @@ namespace Evmeto.Surveyor
         /// <param name="e">The <see cref="RoutedEventArgs"/> instance containing the event data.</param>
         private void VisioTemplatePathButtonClick(object sender, RoutedEventArgs e)
         {
-            var folderDialog = new System.Windows.Forms.FolderBrowserDialog();
-            folderDialog.ShowNewFolderButton = false;
-            folderDialog.Description = "Select the Visio template file.";
+            var fileDialog = new System.Windows.Forms.OpenFileDialog();
+            fileDialog.Title = "Select the Visio template file.";
 
-            if (folderDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            if (fileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
-                visioTemplatePath.Text = folderDialog.SelectedPath;
+                visioTemplatePath.Text = fileDialog.FileName;
             }
         }
 

@@ -76,11 +76,17 @@ namespace Evmeto.Surveyor.Library.Visio
             _sqlConnection.Close();
 
             // In single-document mode that is not left open, the shared document is saved only
-            // here. SaveLocationPath is passed as the file name and also combined as the folder,
-            // so the same value is used twice in the path.
-            if (!_configurationData.GenerateIndividualDiagrams && !_configurationData.OpenGeneratedDiagrams)
+            // here, once a runbook has started it. SaveLocationPath, the chosen file, is passed as
+            // the file name and also combined as the folder; Path.Combine keeps the rooted second
+            // path, so the document is saved to that file.
+            if (!_configurationData.GenerateIndividualDiagrams && !_configurationData.OpenGeneratedDiagrams && Initialized)
             {
                 SaveDocument(_configurationData.SaveLocationPath);
+            }
+            else if (!_configurationData.OpenGeneratedDiagrams && Application != null)
+            {
+                // A hidden instance that a failed runbook left unsaved is quit here.
+                Application.Quit();
             }
         }
 
@@ -89,7 +95,7 @@ namespace Evmeto.Surveyor.Library.Visio
             if (_configurationData.OpenGeneratedDiagrams)
             {
                 // With OpenGeneratedDiagrams set, a visible Visio instance is started; otherwise
-                // an invisible one is started, and it is quit after saving.
+                // an invisible one is started, and it is quit after saving or on Dispose.
                 var type = Marshal.GetTypeFromCLSID(new Guid("00021A20-0000-0000-C000-000000000046"));
                 Application = (Application)Activator.CreateInstance(type);
             }
@@ -149,6 +155,7 @@ namespace Evmeto.Surveyor.Library.Visio
             Document.SaveAs(Path.Combine(_configurationData.SaveLocationPath, fileName));
             Document.Close();
             Application.Quit();
+            Application = null;
         }
 
         /// <summary>

@@ -31,18 +31,24 @@ namespace Evmeto.Surveyor.Library.Visio
 
             var list = new List<string>();
             // The invisible Visio instance is started only to read the stencil's master names and
-            // is quit before returning.
+            // is quit before returning, even when reading fails.
             var type = Marshal.GetTypeFromCLSID(new Guid("000D0A26-0000-0000-C000-000000000046"));
             var app = Activator.CreateInstance(type) as InvisibleApp;
-            var baseDocument = app.Documents.Add("");
-            var masters = app.Documents.OpenEx(templateFile, (short)VisOpenSaveArgs.visOpenDocked);
-            IEnumerator e = masters.Masters.GetEnumerator();
-            while (e.MoveNext())
+            try
             {
-                list.Add((e.Current as Master).Name);
+                var baseDocument = app.Documents.Add("");
+                var masters = app.Documents.OpenEx(templateFile, (short)VisOpenSaveArgs.visOpenDocked);
+                IEnumerator e = masters.Masters.GetEnumerator();
+                while (e.MoveNext())
+                {
+                    list.Add((e.Current as Master).Name);
+                }
+                baseDocument.Close();
             }
-            baseDocument.Close();
-            app.Quit();
+            finally
+            {
+                app.Quit();
+            }
             return list;
         }
 
@@ -61,17 +67,23 @@ namespace Evmeto.Surveyor.Library.Visio
             var list = new List<string>();
             var type = Marshal.GetTypeFromCLSID(new Guid("000D0A26-0000-0000-C000-000000000046"));
             var app = Activator.CreateInstance(type) as InvisibleApp;
-            var baseDocument = app.Documents.Add("");
-            // This reads from the callout stencil found in the registry, not from templateFile,
-            // which is only checked for emptiness.
-            var masters = app.Documents.OpenEx(GetCallOutTemplateFile(), (short)VisOpenSaveArgs.visOpenHidden);
-            IEnumerator e = masters.Masters.GetEnumerator();
-            while (e.MoveNext())
+            try
             {
-                list.Add((e.Current as Master).Name);
+                var baseDocument = app.Documents.Add("");
+                // This reads from the callout stencil found in the registry, not from templateFile,
+                // which is only checked for emptiness.
+                var masters = app.Documents.OpenEx(GetCallOutTemplateFile(), (short)VisOpenSaveArgs.visOpenHidden);
+                IEnumerator e = masters.Masters.GetEnumerator();
+                while (e.MoveNext())
+                {
+                    list.Add((e.Current as Master).Name);
+                }
+                baseDocument.Close();
             }
-            baseDocument.Close();
-            app.Quit();
+            finally
+            {
+                app.Quit();
+            }
             return list;
         }
 
@@ -89,13 +101,20 @@ namespace Evmeto.Surveyor.Library.Visio
 
             var type = Marshal.GetTypeFromCLSID(new Guid("000D0A26-0000-0000-C000-000000000046"));
             var app = Activator.CreateInstance(type) as InvisibleApp;
-            var baseDocument = app.Documents.Add("");
-            // Theme names are also read from the callout stencil rather than templateFile. The
-            // result is cast with "as", which returns null if the array is not
-            // IEnumerable<string>.
-            app.Documents.OpenEx(GetCallOutTemplateFile(), (short)VisOpenSaveArgs.visOpenHidden).GetThemeNames(VisThemeTypes.visThemeTypeColor, out Array tname);
-            baseDocument.Close();
-            app.Quit();
+            Array tname;
+            try
+            {
+                var baseDocument = app.Documents.Add("");
+                // Theme names are also read from the callout stencil rather than templateFile. The
+                // result is cast with "as", which returns null if the array is not
+                // IEnumerable<string>.
+                app.Documents.OpenEx(GetCallOutTemplateFile(), (short)VisOpenSaveArgs.visOpenHidden).GetThemeNames(VisThemeTypes.visThemeTypeColor, out tname);
+                baseDocument.Close();
+            }
+            finally
+            {
+                app.Quit();
+            }
             return tname as IEnumerable<string>;
         }
 
@@ -197,10 +216,12 @@ namespace Evmeto.Surveyor.Library.Visio
             // The 64-bit registry view is opened on 64-bit Windows, so keys are found even when
             // this process runs as 32-bit.
             var arch = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            var currentUserKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, arch);
-            var installRootKey = currentUserKey.OpenSubKey(registryKey);
-            // A key that exists but has no "Path" value makes ToString throw.
-            return installRootKey != null ? installRootKey.GetValue("Path").ToString() : string.Empty;
+            using (var currentUserKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, arch))
+            using (var installRootKey = currentUserKey.OpenSubKey(registryKey))
+            {
+                // A key that exists but has no "Path" value counts as no install.
+                return installRootKey?.GetValue("Path")?.ToString() ?? string.Empty;
+            }
         }
     }
 }

@@ -35,8 +35,17 @@ namespace Evmeto.Surveyor.Library.Word
 
             _sqlConnection = (SqlConnection)db.CreateOpenConnection();
 
-            // initialize Word
-            InitializeWord();
+            // initialize Word; if it fails, no instance reaches the caller's Dispose, so the
+            // connection is closed here
+            try
+            {
+                InitializeWord();
+            }
+            catch
+            {
+                _sqlConnection.Close();
+                throw;
+            }
         }
 
         /// <summary>
