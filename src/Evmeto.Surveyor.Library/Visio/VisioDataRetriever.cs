@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
@@ -37,11 +36,10 @@ namespace Evmeto.Surveyor.Library.Visio
             try
             {
                 var baseDocument = app.Documents.Add("");
-                var masters = app.Documents.OpenEx(templateFile, (short)VisOpenSaveArgs.visOpenDocked);
-                IEnumerator e = masters.Masters.GetEnumerator();
-                while (e.MoveNext())
+                var stencil = app.Documents.OpenEx(templateFile, (short)VisOpenSaveArgs.visOpenDocked);
+                foreach (Master master in stencil.Masters)
                 {
-                    list.Add((e.Current as Master).Name);
+                    list.Add(master.Name);
                 }
                 baseDocument.Close();
             }
@@ -72,11 +70,10 @@ namespace Evmeto.Surveyor.Library.Visio
                 var baseDocument = app.Documents.Add("");
                 // This reads from the callout stencil found in the registry, not from templateFile,
                 // which is only checked for emptiness.
-                var masters = app.Documents.OpenEx(GetCallOutTemplateFile(), (short)VisOpenSaveArgs.visOpenHidden);
-                IEnumerator e = masters.Masters.GetEnumerator();
-                while (e.MoveNext())
+                var stencil = app.Documents.OpenEx(GetCallOutTemplateFile(), (short)VisOpenSaveArgs.visOpenHidden);
+                foreach (Master master in stencil.Masters)
                 {
-                    list.Add((e.Current as Master).Name);
+                    list.Add(master.Name);
                 }
                 baseDocument.Close();
             }
@@ -101,21 +98,21 @@ namespace Evmeto.Surveyor.Library.Visio
 
             var type = Marshal.GetTypeFromCLSID(new Guid("000D0A26-0000-0000-C000-000000000046"));
             var app = Activator.CreateInstance(type) as InvisibleApp;
-            Array tname;
+            Array themeNames;
             try
             {
                 var baseDocument = app.Documents.Add("");
                 // Theme names are also read from the callout stencil rather than templateFile. The
                 // result is cast with "as", which returns null if the array is not
                 // IEnumerable<string>.
-                app.Documents.OpenEx(GetCallOutTemplateFile(), (short)VisOpenSaveArgs.visOpenHidden).GetThemeNames(VisThemeTypes.visThemeTypeColor, out tname);
+                app.Documents.OpenEx(GetCallOutTemplateFile(), (short)VisOpenSaveArgs.visOpenHidden).GetThemeNames(VisThemeTypes.visThemeTypeColor, out themeNames);
                 baseDocument.Close();
             }
             finally
             {
                 app.Quit();
             }
-            return tname as IEnumerable<string>;
+            return themeNames as IEnumerable<string>;
         }
 
         /// <summary>
@@ -125,10 +122,10 @@ namespace Evmeto.Surveyor.Library.Visio
         {
             // The lookup runs from newest to oldest: click-to-run 16.0 first, then MSI 16.0, then
             // 15.0. The first install root found wins.
-            var installRoot2013_32Bit = GetInstallRoot(@"SOFTWARE\Microsoft\Office\15.0\Visio\InstallRoot");
-            var installRoot2013_64Bit = GetInstallRoot(@"SOFTWARE\Wow6432Node\Microsoft\Office\15.0\Visio\InstallRoot");
-            var installRoot2016_32Bit = GetInstallRoot(@"SOFTWARE\Microsoft\Office\16.0\Visio\InstallRoot");
-            var installRoot2016_64Bit = GetInstallRoot(@"SOFTWARE\Wow6432Node\Microsoft\Office\16.0\Visio\InstallRoot");
+            var installRoot2013_64Bit = GetInstallRoot(@"SOFTWARE\Microsoft\Office\15.0\Visio\InstallRoot");
+            var installRoot2013_32Bit = GetInstallRoot(@"SOFTWARE\Wow6432Node\Microsoft\Office\15.0\Visio\InstallRoot");
+            var installRoot2016_64Bit = GetInstallRoot(@"SOFTWARE\Microsoft\Office\16.0\Visio\InstallRoot");
+            var installRoot2016_32Bit = GetInstallRoot(@"SOFTWARE\Wow6432Node\Microsoft\Office\16.0\Visio\InstallRoot");
             var installRoot2016ClickToRun_32Bit = GetInstallRoot(@"SOFTWARE\Microsoft\Office\ClickToRun\REGISTRY\MACHINE\Software\Wow6432Node\Microsoft\Office\16.0\Visio\InstallRoot");
             var installRoot2016ClickToRun_64Bit = GetInstallRoot(@"SOFTWARE\Microsoft\Office\ClickToRun\REGISTRY\MACHINE\Software\Microsoft\Office\16.0\Visio\InstallRoot");
 
@@ -142,24 +139,24 @@ namespace Evmeto.Surveyor.Library.Visio
                 return installRoot2016ClickToRun_32Bit + @"Visio Content\1033\SDCALL_U.VSSX";
             }
 
-            if (!string.IsNullOrEmpty(installRoot2016_64Bit))
-            {
-                return installRoot2016_64Bit + @"Visio Content\1033\SDCALL_U.VSSX";
-            }
-
             if (!string.IsNullOrEmpty(installRoot2016_32Bit))
             {
                 return installRoot2016_32Bit + @"Visio Content\1033\SDCALL_U.VSSX";
             }
 
-            if (!string.IsNullOrEmpty(installRoot2013_64Bit))
+            if (!string.IsNullOrEmpty(installRoot2016_64Bit))
             {
-                return installRoot2013_64Bit + @"Visio Content\1033\SDCALL_U.VSSX";
+                return installRoot2016_64Bit + @"Visio Content\1033\SDCALL_U.VSSX";
             }
 
             if (!string.IsNullOrEmpty(installRoot2013_32Bit))
             {
                 return installRoot2013_32Bit + @"Visio Content\1033\SDCALL_U.VSSX";
+            }
+
+            if (!string.IsNullOrEmpty(installRoot2013_64Bit))
+            {
+                return installRoot2013_64Bit + @"Visio Content\1033\SDCALL_U.VSSX";
             }
             // An empty string means no supported Visio install was found; callers receive an empty
             // path, not an exception.
@@ -171,10 +168,10 @@ namespace Evmeto.Surveyor.Library.Visio
         /// </summary>
         public static string GetVisioTemplateFile()
         {
-            var installRoot2013_32Bit = GetInstallRoot(@"SOFTWARE\Microsoft\Office\15.0\Visio\InstallRoot");
-            var installRoot2013_64Bit = GetInstallRoot(@"SOFTWARE\Wow6432Node\Microsoft\Office\15.0\Visio\InstallRoot");
-            var installRoot2016_32Bit = GetInstallRoot(@"SOFTWARE\Microsoft\Office\16.0\Visio\InstallRoot");
-            var installRoot2016_64Bit = GetInstallRoot(@"SOFTWARE\Wow6432Node\Microsoft\Office\16.0\Visio\InstallRoot");
+            var installRoot2013_64Bit = GetInstallRoot(@"SOFTWARE\Microsoft\Office\15.0\Visio\InstallRoot");
+            var installRoot2013_32Bit = GetInstallRoot(@"SOFTWARE\Wow6432Node\Microsoft\Office\15.0\Visio\InstallRoot");
+            var installRoot2016_64Bit = GetInstallRoot(@"SOFTWARE\Microsoft\Office\16.0\Visio\InstallRoot");
+            var installRoot2016_32Bit = GetInstallRoot(@"SOFTWARE\Wow6432Node\Microsoft\Office\16.0\Visio\InstallRoot");
             var installRoot2016ClickToRun_32Bit = GetInstallRoot(@"SOFTWARE\Microsoft\Office\ClickToRun\REGISTRY\MACHINE\Software\Wow6432Node\Microsoft\Office\16.0\Visio\InstallRoot");
             var installRoot2016ClickToRun_64Bit = GetInstallRoot(@"SOFTWARE\Microsoft\Office\ClickToRun\REGISTRY\MACHINE\Software\Microsoft\Office\16.0\Visio\InstallRoot");
 
@@ -188,24 +185,24 @@ namespace Evmeto.Surveyor.Library.Visio
                 return installRoot2016ClickToRun_32Bit + @"Visio Content\1033\BASFLO_U.VSSX";
             }
 
-            if (!string.IsNullOrEmpty(installRoot2016_64Bit))
-            {
-                return installRoot2016_64Bit + @"Visio Content\1033\BASFLO_U.VSSX";
-            }
-
             if (!string.IsNullOrEmpty(installRoot2016_32Bit))
             {
                 return installRoot2016_32Bit + @"Visio Content\1033\BASFLO_U.VSSX";
             }
 
-            if (!string.IsNullOrEmpty(installRoot2013_64Bit))
+            if (!string.IsNullOrEmpty(installRoot2016_64Bit))
             {
-                return installRoot2013_64Bit + @"Visio Content\1033\BASFLO_U.VSSX";
+                return installRoot2016_64Bit + @"Visio Content\1033\BASFLO_U.VSSX";
             }
 
             if (!string.IsNullOrEmpty(installRoot2013_32Bit))
             {
                 return installRoot2013_32Bit + @"Visio Content\1033\BASFLO_U.VSSX";
+            }
+
+            if (!string.IsNullOrEmpty(installRoot2013_64Bit))
+            {
+                return installRoot2013_64Bit + @"Visio Content\1033\BASFLO_U.VSSX";
             }
             // Unlike the callout lookup, a missing Visio here is reported as an exception.
             throw new ApplicationException("An error has occurred locating Visio.  Please verify Visio is installed");
@@ -215,9 +212,9 @@ namespace Evmeto.Surveyor.Library.Visio
         {
             // The 64-bit registry view is opened on 64-bit Windows, so keys are found even when
             // this process runs as 32-bit.
-            var arch = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
-            using (var currentUserKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, arch))
-            using (var installRootKey = currentUserKey.OpenSubKey(registryKey))
+            var registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
+            using (var localMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView))
+            using (var installRootKey = localMachineKey.OpenSubKey(registryKey))
             {
                 // A key that exists but has no "Path" value counts as no install.
                 return installRootKey?.GetValue("Path")?.ToString() ?? string.Empty;
