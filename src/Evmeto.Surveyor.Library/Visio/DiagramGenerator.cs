@@ -138,9 +138,9 @@ namespace Evmeto.Surveyor.Library.Visio
                 PageCount += 1;
             }
 
-            var actvPage = Application.ActivePage;
-            actvPage.SetTheme(_configurationData.ColorTheme);
-            return actvPage;
+            var activePage = Application.ActivePage;
+            activePage.SetTheme(_configurationData.ColorTheme);
+            return activePage;
         }
 
         private void SaveDocument(string fileName)
@@ -301,10 +301,10 @@ namespace Evmeto.Surveyor.Library.Visio
             var objects = new Dictionary<string, Microsoft.Office.Interop.Visio.Shape>();
             var query = "select Enabled, UniqueID, ObjectType, Name, Description, PositionX, PositionY from OBJECTS WHERE ParentID = @parentId AND ObjectType <> '7A65BD17-9532-4D07-A6DA-E0F89FA0203E' AND Deleted = 0";
             Trace.TraceInformation(string.Format("==> DropObjects query: {0}", query));
-            var action = new SqlCommand(query, _sqlConnection);
-            action.Parameters.AddWithValue("@parentId", (object)item.UniqueId ?? DBNull.Value);
+            var command = new SqlCommand(query, _sqlConnection);
+            command.Parameters.AddWithValue("@parentId", (object)item.UniqueId ?? DBNull.Value);
 
-            using (var reader = action.ExecuteReader())
+            using (var reader = command.ExecuteReader())
             {
                 while (reader.Read())
                 {
@@ -347,15 +347,14 @@ namespace Evmeto.Surveyor.Library.Visio
             Trace.WriteLine(string.Empty);
             Trace.TraceInformation("===> DropObject object: " + name);
             var shape = page.Drop(template, x, y);
-            // Convert.ToBoolean throws on DBNull, so the nullable type never actually holds null
-            // and Text is always one of the two branches.
-            bool? enabled = Convert.ToBoolean(reader["Enabled"]);
+            // Convert.ToBoolean throws on DBNull, so a NULL Enabled value stops the diagram.
+            var enabled = Convert.ToBoolean(reader["Enabled"]);
 
-            if (enabled == true)
+            if (enabled)
             {
                 shape.Text = name;
             }
-            else if (enabled == false)
+            else
             {
                 shape.Text = name + " (DISABLED)";
             }
@@ -404,8 +403,8 @@ namespace Evmeto.Surveyor.Library.Visio
 
                 if (dropCallout != null)
                 {
-                    var callout2 = (Microsoft.Office.Interop.Visio.Shape)dropCallout.Invoke(page, new object[] { template.Masters.get_ItemU(_configurationData.VisioCallOut), target });
-                    callout2.Text = Convert.ToString(reader["Description"]);
+                    var callout = (Microsoft.Office.Interop.Visio.Shape)dropCallout.Invoke(page, new object[] { template.Masters.get_ItemU(_configurationData.VisioCallOut), target });
+                    callout.Text = Convert.ToString(reader["Description"]);
                 }
                 else
                 {
@@ -503,17 +502,17 @@ namespace Evmeto.Surveyor.Library.Visio
                     // "Orchestrator", and closing brackets are doubled so the name stays inside
                     // the quoted identifier.
                     var dbName = string.IsNullOrEmpty(_configurationData.DatabaseName) ? "Orchestrator" : _configurationData.DatabaseName;
-                    var link2 = new SqlCommand("SELECT Deleted FROM [" + dbName.Replace("]", "]]") + "].[dbo].[OBJECTS] where UniqueID = @linkId", _sqlConnection);
-                    link2.Parameters.AddWithValue("@linkId", reader["LID"]);
+                    var deletedCommand = new SqlCommand("SELECT Deleted FROM [" + dbName.Replace("]", "]]") + "].[dbo].[OBJECTS] where UniqueID = @linkId", _sqlConnection);
+                    deletedCommand.Parameters.AddWithValue("@linkId", reader["LID"]);
 
                     // A second reader is opened while the link reader is still open on the same
                     // connection, so the connection must allow multiple active result sets or this
                     // call throws.
-                    using (var testReader = link2.ExecuteReader())
+                    using (var deletedReader = deletedCommand.ExecuteReader())
                     {
-                        while (testReader.Read())
+                        while (deletedReader.Read())
                         {
-                            if (!(bool)testReader["Deleted"])
+                            if (!(bool)deletedReader["Deleted"])
                             {
                                 DropConnector(page, objects, reader);
                             }
@@ -542,12 +541,12 @@ namespace Evmeto.Surveyor.Library.Visio
             }
             Microsoft.Office.Interop.Visio.Shape source;
             Microsoft.Office.Interop.Visio.Shape target;
-            var tsource = Convert.ToString(reader["SourceObject"]);
-            var ttarget = Convert.ToString(reader["TargetObject"]);
+            var sourceId = Convert.ToString(reader["SourceObject"]);
+            var targetId = Convert.ToString(reader["TargetObject"]);
 
             // Links whose source or target is not on this page, such as deleted activities or ones
             // in another runbook, are skipped without a message.
-            if (objects.TryGetValue(tsource, out source) && objects.TryGetValue(ttarget, out target))
+            if (objects.TryGetValue(sourceId, out source) && objects.TryGetValue(targetId, out target))
             {
                 Trace.TraceInformation("===> DropConnector");
 
@@ -673,19 +672,19 @@ namespace Evmeto.Surveyor.Library.Visio
                 throw new ArgumentNullException("line");
             }
             var query = "select DISTINCT Name, LINKS.UniqueID from LINKS, OBJECTS WHERE OBJECTS.UniqueID = LINKS.UniqueID AND LINKS.UniqueID = @linkId";
-            var action = new SqlCommand(query, _sqlConnection);
-            action.Parameters.AddWithValue("@linkId", reader["LID"] ?? DBNull.Value);
+            var command = new SqlCommand(query, _sqlConnection);
+            command.Parameters.AddWithValue("@linkId", reader["LID"] ?? DBNull.Value);
             Trace.TraceInformation(string.Format("====> AddConnectorTitle query: {0}", query));
 
-            using (var areader = action.ExecuteReader())
+            using (var titleReader = command.ExecuteReader())
             {
-                while (areader.Read())
+                while (titleReader.Read())
                 {
                     // A link with the default name "Link" gets no label; only links that were
                     // renamed show their name.
-                    if (Convert.ToString(areader["name"]) != "Link")
+                    if (Convert.ToString(titleReader["name"]) != "Link")
                     {
-                        line.Text = Convert.ToString(areader["Name"]);
+                        line.Text = Convert.ToString(titleReader["Name"]);
                         Trace.TraceInformation(string.Format("====> AddConnectorTitle link name: {0}", line.Text));
                     }
                 }
@@ -701,7 +700,7 @@ namespace Evmeto.Surveyor.Library.Visio
 
             if (shapeTwo == null)
             {
-                throw new ArgumentNullException("ShapeTwo");
+                throw new ArgumentNullException("shapeTwo");
             }
             Trace.TraceInformation("==> GroupShapes");
 
@@ -739,9 +738,7 @@ namespace Evmeto.Surveyor.Library.Visio
             var convertedColor = System.Drawing.Color.FromArgb(Convert.ToInt32(reader["Color"]));
 
             // convert color to blue, green, red (bgr)
-            var line = "RGB(" + convertedColor.B + "," + convertedColor.G + "," + convertedColor.R + ")";
-
-            return line;
+            return "RGB(" + convertedColor.B + "," + convertedColor.G + "," + convertedColor.R + ")";
         }
     }
 }
