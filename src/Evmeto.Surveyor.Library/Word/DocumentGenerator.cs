@@ -112,11 +112,9 @@ namespace Evmeto.Surveyor.Library.Word
             }
             else if (item is Policy)
             {
-                {
-                    var policy = item as Policy;
+                var policy = item as Policy;
 
-                    Generate(GetParagraph(policy), policy);
-                }
+                Generate(GetParagraph(policy), policy);
             }
         }
 
@@ -166,34 +164,34 @@ namespace Evmeto.Surveyor.Library.Word
             table.Cell(1, 1).Width = Application.InchesToPoints(7.5f);
             table.Cell(1, 1).Range.Text = "Policy: " + policy.Name;
 
-            var row1 = table.Rows.Add();
-            row1.Cells[1].Range.Text = "Folder: " + policy.FolderName;
+            var folderRow = table.Rows.Add();
+            folderRow.Cells[1].Range.Text = "Folder: " + policy.FolderName;
 
-            var row3 = table.Rows.Add();
-            row3.Range.Paragraphs.SpaceAfter = 0;
+            var captionRow = table.Rows.Add();
+            captionRow.Range.Paragraphs.SpaceAfter = 0;
             // Splits into 4 columns of 0.5 + 1 + 2 + 4 inches = 7.5, matching the title width.
             // Column 1 holds the icon and column 4 the details.
-            row3.Cells.Split(1, 4, 0);
-            row3.Range.Font.Size = 10;
-            row3.Cells[1].Width = Application.InchesToPoints(0.5f);
-            row3.Cells[1].Range.ParagraphFormat.Alignment = Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphCenter;
+            captionRow.Cells.Split(1, 4, 0);
+            captionRow.Range.Font.Size = 10;
+            captionRow.Cells[1].Width = Application.InchesToPoints(0.5f);
+            captionRow.Cells[1].Range.ParagraphFormat.Alignment = Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphCenter;
 
-            row3.Cells[2].Range.Text = "Activity";
-            row3.Cells[2].Range.Bold = 1;
-            row3.Cells[2].Width = Application.InchesToPoints(1f);
-            row3.Cells[2].Shading.BackgroundPatternColor = Microsoft.Office.Interop.Word.WdColor.wdColorGray05;
-            row3.Cells[2].Range.ParagraphFormat.Alignment = Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphCenter;
+            captionRow.Cells[2].Range.Text = "Activity";
+            captionRow.Cells[2].Range.Bold = 1;
+            captionRow.Cells[2].Width = Application.InchesToPoints(1f);
+            captionRow.Cells[2].Shading.BackgroundPatternColor = Microsoft.Office.Interop.Word.WdColor.wdColorGray05;
+            captionRow.Cells[2].Range.ParagraphFormat.Alignment = Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphCenter;
 
-            row3.Cells[3].Range.Text = "Description";
-            row3.Cells[3].Range.Bold = 1;
-            row3.Cells[3].Width = Application.InchesToPoints(2f);
-            row3.Cells[3].Range.ParagraphFormat.Alignment = Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphCenter;
+            captionRow.Cells[3].Range.Text = "Description";
+            captionRow.Cells[3].Range.Bold = 1;
+            captionRow.Cells[3].Width = Application.InchesToPoints(2f);
+            captionRow.Cells[3].Range.ParagraphFormat.Alignment = Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphCenter;
 
-            row3.Cells[4].Range.Text = "Details";
-            row3.Cells[4].Range.Bold = 1;
-            row3.Cells[4].Width = Application.InchesToPoints(4f);
-            row3.Cells[4].Shading.BackgroundPatternColor = Microsoft.Office.Interop.Word.WdColor.wdColorGray05;
-            row3.Cells[4].Range.ParagraphFormat.Alignment = Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphCenter;
+            captionRow.Cells[4].Range.Text = "Details";
+            captionRow.Cells[4].Range.Bold = 1;
+            captionRow.Cells[4].Width = Application.InchesToPoints(4f);
+            captionRow.Cells[4].Shading.BackgroundPatternColor = Microsoft.Office.Interop.Word.WdColor.wdColorGray05;
+            captionRow.Cells[4].Range.ParagraphFormat.Alignment = Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphCenter;
         }
 
         private void DocumentObjects(Microsoft.Office.Interop.Word.Table table, Item item)
@@ -259,11 +257,11 @@ namespace Evmeto.Surveyor.Library.Word
             // A NULL Enabled value makes Convert.ToBoolean throw and stops the report.
             var enabled = Convert.ToBoolean(reader["Enabled"]);
 
-            if (enabled == true)
+            if (enabled)
             {
                 row.Cells[2].Range.Text = Convert.ToString(reader["Name"]);
             }
-            else if (enabled == false)
+            else
             {
                 row.Cells[2].Range.Text = Convert.ToString(reader["Name"]) + " (DISABLED)";
             }
@@ -317,7 +315,7 @@ namespace Evmeto.Surveyor.Library.Word
             else
             {
                 imageName = _configurationData.ImageLocation + @"\{" + objectType + "}.jpg";
-                row.Range.InlineShapes.AddPicture(_configurationData.ImageLocation + @"\{" + objectType + "}.jpg");
+                row.Range.InlineShapes.AddPicture(imageName);
             }
 
             Trace.TraceInformation(string.Format("====> DocumentImage image name: {0}", imageName));
@@ -562,42 +560,42 @@ namespace Evmeto.Surveyor.Library.Word
 
             foreach (Match match in matches)
             {
-                var objectQuery1 = "select name, ObjectType from objects where UniqueID = @uniqueId AND Deleted = 0";
+                var objectQuery = "select name, ObjectType from objects where UniqueID = @uniqueId AND Deleted = 0";
 
-                var objectCommand1 = new SqlCommand(objectQuery1, _sqlConnection);
-                objectCommand1.Parameters.AddWithValue("@uniqueId", "{" + match.Groups[1].Value + "}");
+                var objectCommand = new SqlCommand(objectQuery, _sqlConnection);
+                objectCommand.Parameters.AddWithValue("@uniqueId", "{" + match.Groups[1].Value + "}");
 
-                Trace.TraceInformation(string.Format("=====> FormatValuePublishData query 1: {0}", objectQuery1));
+                Trace.TraceInformation(string.Format("=====> FormatValuePublishData query 1: {0}", objectQuery));
 
-                using (var reader1 = objectCommand1.ExecuteReader())
+                using (var objectReader = objectCommand.ExecuteReader())
                 {
-                    if (reader1.Read())
+                    if (objectReader.Read())
                     {
                         // For this one object type the data item is resolved through
                         // custom_start_parameters; with no matching parameter the item shows as
                         // "?".
-                        if (Convert.ToString(reader1["ObjectType"]).ToUpper() == @"6C576F3D-E927-417A-B145-5D3EFF9C995F")
+                        if (Convert.ToString(objectReader["ObjectType"]).ToUpper() == @"6C576F3D-E927-417A-B145-5D3EFF9C995F")
                         {
-                            var objectQuery2 = "select value from custom_start_parameters where UniqueID = @uniqueId";
+                            var parameterQuery = "select value from custom_start_parameters where UniqueID = @uniqueId";
 
-                            var objectCommand2 = new SqlCommand(objectQuery2, _sqlConnection);
-                            objectCommand2.Parameters.AddWithValue("@uniqueId", match.Groups[2].Value);
+                            var parameterCommand = new SqlCommand(parameterQuery, _sqlConnection);
+                            parameterCommand.Parameters.AddWithValue("@uniqueId", match.Groups[2].Value);
 
-                            Trace.TraceInformation(string.Format("=====> FormatValuePublishData query 2: {0}", objectQuery2));
+                            Trace.TraceInformation(string.Format("=====> FormatValuePublishData query 2: {0}", parameterQuery));
 
-                            using (var reader2 = objectCommand2.ExecuteReader())
+                            using (var parameterReader = parameterCommand.ExecuteReader())
                             {
-                                if (reader2.HasRows)
+                                if (parameterReader.HasRows)
                                 {
-                                    if (reader2.Read())
-                                        value = value.Replace(match.Value, "{" + Convert.ToString(reader2["value"]) + " from \"" + Convert.ToString(reader1["name"]) + "\"}");
+                                    if (parameterReader.Read())
+                                        value = value.Replace(match.Value, "{" + Convert.ToString(parameterReader["value"]) + " from \"" + Convert.ToString(objectReader["name"]) + "\"}");
                                 }
                                 else
-                                    value = value.Replace(match.Value, "{\"?\" from \"" + Convert.ToString(reader1["name"]) + "\"}");
+                                    value = value.Replace(match.Value, "{\"?\" from \"" + Convert.ToString(objectReader["name"]) + "\"}");
                             }
                         }
                         else
-                            value = value.Replace(match.Value, "{" + match.Groups[2].Value + " from \"" + Convert.ToString(reader1["name"]) + "\"}");
+                            value = value.Replace(match.Value, "{" + match.Groups[2].Value + " from \"" + Convert.ToString(objectReader["name"]) + "\"}");
                     }
                     else
                         value = value.Replace(match.Value, "{" + match.Groups[2].Value + " from \"?\"}");
@@ -619,17 +617,17 @@ namespace Evmeto.Surveyor.Library.Word
 
             foreach (Match match in matches)
             {
-                var objectQuery1 = "select name, ObjectType from objects where UniqueID = @uniqueId AND Deleted = 0";
+                var objectQuery = "select name, ObjectType from objects where UniqueID = @uniqueId AND Deleted = 0";
 
-                var objectCommand1 = new SqlCommand(objectQuery1, _sqlConnection);
-                objectCommand1.Parameters.AddWithValue("@uniqueId", "{" + match.Groups[1].Value + "}");
+                var objectCommand = new SqlCommand(objectQuery, _sqlConnection);
+                objectCommand.Parameters.AddWithValue("@uniqueId", "{" + match.Groups[1].Value + "}");
 
-                Trace.TraceInformation(string.Format("=====> FormatValueVariable query: {0}", objectQuery1));
+                Trace.TraceInformation(string.Format("=====> FormatValueVariable query: {0}", objectQuery));
 
-                using (var reader1 = objectCommand1.ExecuteReader())
+                using (var objectReader = objectCommand.ExecuteReader())
                 {
-                    if (reader1.Read())
-                        value = value.Replace(match.Value, "{" + Convert.ToString(reader1["name"]) + "}");
+                    if (objectReader.Read())
+                        value = value.Replace(match.Value, "{" + Convert.ToString(objectReader["name"]) + "}");
                     else
                         value = value.Replace(match.Value, "{?}");
                 }
@@ -648,16 +646,16 @@ namespace Evmeto.Surveyor.Library.Word
 
             if (Regex.Match(value, @"^(\{){0,1}[0-9a-fA-F]{8}\-[0-9a-fA-F]{4}\-[0-9a-fA-F]{4}\-[0-9a-fA-F]{4}\-[0-9a-fA-F]{12}(\}){0,1}$").Success)
             {
-                var objectQuery1 = "select name, ObjectType from objects where UniqueID = @uniqueId";
-                var objectCommand1 = new SqlCommand(objectQuery1, _sqlConnection);
-                objectCommand1.Parameters.AddWithValue("@uniqueId", "{" + value.Trim('{', '}') + "}");
+                var objectQuery = "select name, ObjectType from objects where UniqueID = @uniqueId";
+                var objectCommand = new SqlCommand(objectQuery, _sqlConnection);
+                objectCommand.Parameters.AddWithValue("@uniqueId", "{" + value.Trim('{', '}') + "}");
 
-                Trace.TraceInformation(string.Format("=====> FormatCounter query: {0}", objectQuery1));
+                Trace.TraceInformation(string.Format("=====> FormatCounter query: {0}", objectQuery));
 
-                using (var reader1 = objectCommand1.ExecuteReader())
+                using (var objectReader = objectCommand.ExecuteReader())
                 {
-                    if (reader1.Read())
-                        return Convert.ToString(reader1["name"]);
+                    if (objectReader.Read())
+                        return Convert.ToString(objectReader["name"]);
                 }
             }
 
@@ -673,9 +671,9 @@ namespace Evmeto.Surveyor.Library.Word
         {
             Trace.TraceInformation("=====> DocumentFilters");
 
-            var myDocument = System.Xml.Linq.XDocument.Parse(xml);
+            var xmlDocument = System.Xml.Linq.XDocument.Parse(xml);
 
-            var filters = from entry in myDocument.Descendants("Entry")
+            var filters = from entry in xmlDocument.Descendants("Entry")
                           select new
                           {
                               FieldId = entry.Element("FieldId").Value.Replace(@"\`~F/", ""),
@@ -701,9 +699,9 @@ namespace Evmeto.Surveyor.Library.Word
         {
             Trace.TraceInformation("=====> DocumentProperties");
 
-            var myDocument = System.Xml.Linq.XDocument.Parse(xml);
+            var xmlDocument = System.Xml.Linq.XDocument.Parse(xml);
 
-            var properties = from entry in myDocument.Descendants("Entry")
+            var properties = from entry in xmlDocument.Descendants("Entry")
                              select new
                              {
                                  PropertyName = entry.Element("PropertyName").Value.Replace(@"\`~F/", ""),
