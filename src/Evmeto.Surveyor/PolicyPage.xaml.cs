@@ -141,7 +141,7 @@ namespace Evmeto.Surveyor
             }
         }
 
-        private void KeyUpEventHanlder(object sender, KeyEventArgs e)
+        private void KeyUpEventHandler(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.F5)
             {
@@ -226,8 +226,8 @@ namespace Evmeto.Surveyor
             // settings fixed for the whole run. The completed handler re-enables them.
             this.treeView.Opacity = state ? 0.2 : 1;
             this.treeView.IsEnabled = !state;
-            this.button1.IsEnabled = !state;
-            this.button3.IsEnabled = !state;
+            this.backButton.IsEnabled = !state;
+            this.nextButton.IsEnabled = !state;
             this.settings.IsEnabled = !state;
         }
 

@@ -57,26 +57,26 @@ namespace Evmeto.Surveyor
         }
 
         /// <summary>
-        /// Veirfies the required parameters.
+        /// Verifies the required parameters.
         /// </summary>
         /// <returns></returns>
         private bool Verify()
         {
             if (string.IsNullOrEmpty(databaseServer.Text))
             {
-                MessageBoxHelper.ShowError(Properties.Resources.SpecifiyDatabaseServer, Properties.Resources.EmptyField);
+                MessageBoxHelper.ShowError(Properties.Resources.SpecifyDatabaseServer, Properties.Resources.EmptyField);
                 return false;
             }
 
             if (string.IsNullOrEmpty(databaseName.Text))
             {
-                MessageBoxHelper.ShowError(Properties.Resources.SpecifiyDatabaseName, Properties.Resources.EmptyField);
+                MessageBoxHelper.ShowError(Properties.Resources.SpecifyDatabaseName, Properties.Resources.EmptyField);
                 return false;
             }
 
             if (string.IsNullOrEmpty(extensionsPath.Text))
             {
-                MessageBoxHelper.ShowError(Properties.Resources.SpecifiyExtensionsPath, Properties.Resources.EmptyField);
+                MessageBoxHelper.ShowError(Properties.Resources.SpecifyExtensionsPath, Properties.Resources.EmptyField);
                 return false;
             }
 
@@ -91,7 +91,7 @@ namespace Evmeto.Surveyor
 
             if (string.IsNullOrEmpty(visioTemplatePath.Text))
             {
-                MessageBoxHelper.ShowError(Properties.Resources.SpecifiyVisionTemplatePath, Properties.Resources.EmptyField);
+                MessageBoxHelper.ShowError(Properties.Resources.SpecifyVisioTemplatePath, Properties.Resources.EmptyField);
                 return false;
             }
 
@@ -119,7 +119,7 @@ namespace Evmeto.Surveyor
             _data.LinkTo = linkToAnchor.Text;
             // IsChecked is a nullable bool, so an indeterminate (null) state is saved as false.
             _data.GroupAssets = groupAssets.IsChecked == true;
-            _data.GenerateIndividualDiagrams = individualDiagramas.IsChecked == true;
+            _data.GenerateIndividualDiagrams = individualDiagrams.IsChecked == true;
             _data.ColorTheme = colorTheme.Text;
 
             // The file name is relative to the current directory. StartPage looks for the same
@@ -164,7 +164,7 @@ namespace Evmeto.Surveyor
                 linkFromAnchor.Text = string.IsNullOrEmpty(_data.LinkFrom) ? "Bottom" : _data.LinkFrom;
                 linkToAnchor.Text = string.IsNullOrEmpty(_data.LinkTo) ? "Top" : _data.LinkTo;
                 groupAssets.IsChecked = _data.GroupAssets;
-                individualDiagramas.IsChecked = _data.GenerateIndividualDiagrams;
+                individualDiagrams.IsChecked = _data.GenerateIndividualDiagrams;
 
                 // The cursor is reset only on success. The catch block below leaves the cursor as
                 // it is.
@@ -357,15 +357,15 @@ namespace Evmeto.Surveyor
         /// <param name="e">The <see cref="RoutedEventArgs"/> instance containing the event data.</param>
         private void DatabaseServerLostFocus(object sender, RoutedEventArgs e)
         {
-            var txtBox = (System.Windows.Controls.TextBox)e.OriginalSource;
+            var textBox = (System.Windows.Controls.TextBox)e.OriginalSource;
             // The lookup runs only when the text is non-empty and differs from the stored server.
             // Tabbing through an unchanged box does nothing.
-            if (!string.IsNullOrEmpty(databaseServer.Text) && _data.DatabaseServer != txtBox.Text)
+            if (!string.IsNullOrEmpty(databaseServer.Text) && _data.DatabaseServer != textBox.Text)
             {
                 // The wait cursor is cleared by UpdateDatabaseNamesUI on success or by
                 // ShowErrorMessage on failure.
                 Mouse.OverrideCursor = Cursors.Wait; 
-                _data.DatabaseServer = txtBox.Text;
+                _data.DatabaseServer = textBox.Text;
 
                 var loadDatabaseNames = new GetDatabaseNamesDelegate(LoadDatabaseNames);
                 // Runs LoadDatabaseNames on a thread-pool thread so the page stays responsive
@@ -381,12 +381,12 @@ namespace Evmeto.Surveyor
         /// <param name="e">The <see cref="RoutedEventArgs"/> instance containing the event data.</param>
         private void VisioTemplatePathLostFocus(object sender, RoutedEventArgs e)
         {
-            var txtBox = (System.Windows.Controls.TextBox)e.OriginalSource;
+            var textBox = (System.Windows.Controls.TextBox)e.OriginalSource;
             // A change of template reloads all three lists and resets their selections to the
             // defaults, dropping the previous choices.
-            if (_data.VisioTemplate != txtBox.Text)
+            if (_data.VisioTemplate != textBox.Text)
             {
-                _data.VisioTemplate = txtBox.Text;
+                _data.VisioTemplate = textBox.Text;
                 LoadActivityStencils(_data.VisioTemplate);
                 LoadDescriptionCallouts(_data.VisioTemplate);
                 LoadColorThemes(_data.VisioTemplate); 

@@ -24,9 +24,9 @@ namespace Evmeto.Surveyor
             WindowTitle = "Evmeto Runbook Surveyor for Microsoft System Center Orchestrator 64-bit";
             // The path is relative to the current directory. If the file is missing, FileStream
             // throws and the page cannot be built.
-            using (var myFileStream = new FileStream("RunbookSurveyorForOrchestrator.rtf", FileMode.Open, FileAccess.Read))
+            using (var stream = new FileStream("RunbookSurveyorForOrchestrator.rtf", FileMode.Open, FileAccess.Read))
             {
-                RichTextBox1.Selection.Load(myFileStream, DataFormats.Rtf);
+                RichTextBox1.Selection.Load(stream, DataFormats.Rtf);
             }
         }
 

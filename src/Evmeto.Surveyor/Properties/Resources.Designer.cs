@@ -85,45 +85,45 @@ namespace Evmeto.Surveyor.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Specifiy the database name..
         /// </summary>
-        internal static string SpecifiyDatabaseName {
+        internal static string SpecifyDatabaseName {
             get {
-                return ResourceManager.GetString("SpecifiyDatabaseName", resourceCulture);
+                return ResourceManager.GetString("SpecifyDatabaseName", resourceCulture);
             }
         }
         
         /// <summary>
         ///   Looks up a localized string similar to Specify the database server..
         /// </summary>
-        internal static string SpecifiyDatabaseServer {
+        internal static string SpecifyDatabaseServer {
             get {
-                return ResourceManager.GetString("SpecifiyDatabaseServer", resourceCulture);
+                return ResourceManager.GetString("SpecifyDatabaseServer", resourceCulture);
             }
         }
         
         /// <summary>
         ///   Looks up a localized string similar to Specify the extensions path..
         /// </summary>
-        internal static string SpecifiyExtensionsPath {
+        internal static string SpecifyExtensionsPath {
             get {
-                return ResourceManager.GetString("SpecifiyExtensionsPath", resourceCulture);
+                return ResourceManager.GetString("SpecifyExtensionsPath", resourceCulture);
             }
         }
         
         /// <summary>
         ///   Looks up a localized string similar to Specify the management server..
         /// </summary>
-        internal static string SpecifiyManagementServer {
+        internal static string SpecifyManagementServer {
             get {
-                return ResourceManager.GetString("SpecifiyManagementServer", resourceCulture);
+                return ResourceManager.GetString("SpecifyManagementServer", resourceCulture);
             }
         }
         
         /// <summary>
         ///   Looks up a localized string similar to Specify the visio template path..
         /// </summary>
-        internal static string SpecifiyVisionTemplatePath {
+        internal static string SpecifyVisioTemplatePath {
             get {
-                return ResourceManager.GetString("SpecifiyVisionTemplatePath", resourceCulture);
+                return ResourceManager.GetString("SpecifyVisioTemplatePath", resourceCulture);
             }
         }
         
